@@ -130,6 +130,7 @@ namespace AR_Update_Console
                     else
                     {
 
+                        PowerOnAR();
                         Process cmd1 = new Process();
                         cmd1.StartInfo.FileName = "cmd.exe";
                         cmd1.StartInfo.Arguments = "/c .\\FwUpdateCmd enumcontrollers";

@@ -84,8 +84,10 @@ public class ToolTests
     {
         var (code, output, folder) = Run("8269103c 21 AR.bin");
         Assert.Equal(0, code);
+        Assert.True(output.IndexOf("Please wait 15 seconds for TBT_force_power_ON.") < output.IndexOf("Update FW Please Wait..."));
         Assert.Contains("IIIIIIIIIIIII(52%)", output);
         Assert.EndsWith("Update FW Complete!!\n=========================\nIIIIIIIIIIIIIIIIIIIIIIIII(100%)\n=========================\n", output);
+        Assert.Equal("0xfdae06e8 1\n", File.ReadAllText(Path.Combine(folder, "memory.txt")));
     }
 
     [Fact]
