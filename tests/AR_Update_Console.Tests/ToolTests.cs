@@ -115,8 +115,13 @@ public class ToolTests
         Assert.Equal(13, code);
         Assert.Contains("Installation Fail with errorcode 13", output);
         var stat = "/proc/" + File.ReadAllText(Path.Combine(folder, "FwUpdateCmd.pid")).Trim() + "/stat";
-        for (var i = 0; i < 50 && File.Exists(stat) && !File.ReadAllText(stat).Contains(") Z"); i++)
+        bool Ended()
+        {
+            try { return File.ReadAllText(stat).Contains(") Z"); }
+            catch (IOException) { return true; }
+        }
+        for (var i = 0; i < 50 && !Ended(); i++)
             Thread.Sleep(100);
-        Assert.True(!File.Exists(stat) || File.ReadAllText(stat).Contains(") Z"), "the updater still runs");
+        Assert.True(Ended(), "the updater still runs");
     }
 }
