@@ -165,10 +165,10 @@ namespace AR_Update_Console
                             var exception = new Exception(Current_Nvm_Version_Str);
                             throw exception;
                         }
-                        // Parsed as a double and truncated, e.g. "36.01" gives 36, so only the
-                        // whole part is compared. Text that is not a number throws and gives exit
-                        // code 2.
-                        Current_Nvm_Version = (int)Convert.ToDouble(Current_Nvm_Version_Str);
+                        // Parsed as a double with a point as decimal separator, whatever the
+                        // culture, and truncated, e.g. "36.01" gives 36, so only the whole part is
+                        // compared. Text that is not a number throws and gives exit code 2.
+                        Current_Nvm_Version = (int)Convert.ToDouble(Current_Nvm_Version_Str, System.Globalization.CultureInfo.InvariantCulture);
 
                         // Same value TryParse already produced above.
                         BIN_Nvm_Version = Convert.ToInt32(args[1]);

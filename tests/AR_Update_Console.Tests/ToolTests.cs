@@ -79,10 +79,13 @@ public class ToolTests
         Assert.False(File.Exists(Path.Combine(folder, "FwUpdateCmd.pid")));
     }
 
-    [Fact]
-    public void NewerImageFlashes()
+    // Also with a culture whose decimal separator is a comma.
+    [Theory]
+    [InlineData("LC_ALL", "C")]
+    [InlineData("LC_ALL", "de_DE.UTF-8")]
+    public void NewerImageFlashes(string name, string value)
     {
-        var (code, output, folder) = Run("8269103c 21 AR.bin");
+        var (code, output, folder) = Run("8269103c 21 AR.bin", (name, value));
         Assert.Equal(0, code);
         Assert.True(output.IndexOf("Please wait 15 seconds for TBT_force_power_ON.") < output.IndexOf("Update FW Please Wait..."));
         Assert.Contains("IIIIIIIIIIIII(52%)", output);
