@@ -189,6 +189,8 @@ namespace AR_Update_Console
                             cmd3.StartInfo.CreateNoWindow = true;
                             cmd3.EnableRaisingEvents = true;
                             cmd3.Start();
+                            // Drains the updater's output so that it never blocks on a full pipe.
+                            cmd3.BeginOutputReadLine();
 
                             int i = 0;
                             // Fixed 25 steps whatever the updater is doing. While it runs each

@@ -79,10 +79,12 @@ public class ToolTests
         Assert.False(File.Exists(Path.Combine(folder, "FwUpdateCmd.pid")));
     }
 
-    // Also with a culture whose decimal separator is a comma.
+    // Also with a culture whose decimal separator is a comma, and with more updater output than a
+    // pipe holds.
     [Theory]
     [InlineData("LC_ALL", "C")]
     [InlineData("LC_ALL", "de_DE.UTF-8")]
+    [InlineData("TBT_PROGRESS_LINES", "10000")]
     public void NewerImageFlashes(string name, string value)
     {
         var (code, output, folder) = Run("8269103c 21 AR.bin", (name, value));
