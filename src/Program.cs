@@ -89,7 +89,7 @@ namespace AR_Update_Console
                     cmd.StartInfo.RedirectStandardOutput = true;
                     cmd.StartInfo.CreateNoWindow = true;
                     cmd.Start();
-                    cmd.WaitForExit(5000);
+                    cmd.WaitForExit();
                     if (cmd.ExitCode != 0)
                     {
                         SSID_Match = false;
@@ -100,7 +100,7 @@ namespace AR_Update_Console
                     }
 
                     //OS Check
-                    OSVersion = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", true).GetValue("ProductName").ToString();
+                    OSVersion = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion").GetValue("ProductName").ToString();
                     // Keeps the second word of ProductName, e.g. "Windows 10 Pro" becomes "10 Pro"
                     // and then "10". With no second space IndexOf gives -1, Substring throws, and
                     // the tool returns 2.
@@ -183,7 +183,7 @@ namespace AR_Update_Console
 
                             Process cmd3 = new Process();
                             cmd3.StartInfo.FileName = "cmd.exe";
-                            cmd3.StartInfo.Arguments = "/c .\\FwUpdateCmd fwupdate \"" + AR_Controller + "\" " + ROM_Filename;
+                            cmd3.StartInfo.Arguments = "/c .\\FwUpdateCmd fwupdate \"" + AR_Controller + "\" \"" + ROM_Filename + "\"";
                             cmd3.StartInfo.UseShellExecute = false;
                             cmd3.StartInfo.RedirectStandardOutput = true;
                             cmd3.StartInfo.CreateNoWindow = true;
