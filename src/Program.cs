@@ -21,8 +21,6 @@ namespace AR_Update_Console
         static int Current_Nvm_Version = 0;
         static string Current_Nvm_Version_Str;
         static int BIN_Nvm_Version = 0;
-        public int temp;
-        public int lineCount;
 
         static int PowerOnAR()
         {
