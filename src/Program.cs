@@ -66,7 +66,7 @@ namespace AR_Update_Console
                 || !IsSafeArgument(args[0]) || !IsSafeArgument(args[2]))
             {
                 Console.WriteLine();
-                Console.WriteLine("Thunderbolt firmware flash tool Ver. " + FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion.ToString());
+                Console.WriteLine("Thunderbolt firmware flash tool Ver. " + FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion);
                 Console.WriteLine();
                 Console.WriteLine(" Usage:AR_Update_Console.exe [SSID] [NvmVersion] [ROM file name]");
                 Console.WriteLine("    ex:AR_Update_Console.exe 8269103c 5 AR.bin");
@@ -142,8 +142,7 @@ namespace AR_Update_Console
                         AR_Controller = cmd1.StandardOutput.ReadLine();
                         if (cmd1.ExitCode != 0)
                         {
-                            var exception = new Exception(AR_Controller);
-                            throw exception;
+                            throw new Exception(AR_Controller);
                         }
                         // get nvm version
                         Process cmd2 = new Process();
@@ -160,8 +159,7 @@ namespace AR_Update_Console
                         Current_Nvm_Version_Str = cmd2.StandardOutput.ReadLine();
                         if (cmd2.ExitCode != 0)
                         {
-                            var exception = new Exception(Current_Nvm_Version_Str);
-                            throw exception;
+                            throw new Exception(Current_Nvm_Version_Str);
                         }
                         // Parsed as a double with a point as decimal separator, whatever the
                         // culture, and truncated, e.g. "36.01" gives 36, so only the whole part is
@@ -264,7 +262,7 @@ namespace AR_Update_Console
                 {
                     // Every exception in the checks and the update ends here with exit code 2 and
                     // no key prompt.
-                    Console.WriteLine(e.Message.ToString());
+                    Console.WriteLine(e.Message);
                     return 2;
                 }
             }
